@@ -19,8 +19,9 @@ namespace AllaVia
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            // Checked before any handler is attached. Environment.Exit ends the process with the
-            // self test's result as the exit code, so the main window never opens.
+            // Checked before any handler is attached, and matched in any position and in any
+            // letter case. Environment.Exit ends the process with the self test's result as the
+            // exit code before base.OnStartup runs, so the StartupUri main window never opens.
             if (e.Args.Any(delegate(string a)
                 {
                     return string.Equals(a, SelfTestArgument, StringComparison.OrdinalIgnoreCase);
@@ -34,6 +35,8 @@ namespace AllaVia
             AppDomain.CurrentDomain.UnhandledException += OnAppDomainUnhandledException;
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
 
+            // Handlers are attached first so exceptions thrown by Startup subscribers are also
+            // logged.
             base.OnStartup(e);
         }
 
@@ -47,7 +50,8 @@ namespace AllaVia
 
         private void OnAppDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            // Logging only; this event cannot stop the process from ending.
+            // Logging only; this event fires on worker threads and cannot stop the process from
+            // ending. ExceptionObject may not be an Exception, leaving null here.
             LogUnhandled("background thread", e.ExceptionObject as Exception);
         }
 

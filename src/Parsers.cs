@@ -9,16 +9,6 @@ namespace AllaVia
         double ReadX();
         double ReadY();
     }
-    /// <summary>
-    /// Sequential layout keeps X then Y in declaration order, so the struct can be passed to or
-    /// filled by native code as two consecutive doubles.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential)]
-    public struct TiltValues
-    {
-        public double X;
-        public double Y;
-    }
     public enum DoorState
     {
         DOOR_CLOSED,
