@@ -14,6 +14,10 @@ namespace AllaVia
     {
         private const string ExeName = "AllaVia.exe";
 
+        // Folders this account may not open, such as the old junctions under the application
+        // data folders, are passed over rather than ending the search.
+        private static readonly EnumerationOptions Readable = new EnumerationOptions();
+
         /// <summary>The same search over this machine's local and roaming application data folders.</summary>
         public static Dictionary<string, string> Read(string sectionName, string applicationName, out string used)
         {
@@ -36,7 +40,8 @@ namespace AllaVia
             List<Tuple<Version, string>> candidates = new List<Tuple<Version, string>>();
             foreach (string root in roots.Where(Directory.Exists))
             {
-                foreach (string product in Directory.GetDirectories(root).SelectMany(Directory.GetDirectories))
+                foreach (string product in Directory.GetDirectories(root, "*", Readable)
+                                                    .SelectMany(company => Directory.GetDirectories(company, "*", Readable)))
                 {
                     // The product folder carries the exe's name, or in older builds the
                     // application's, followed by the evidence.
@@ -46,7 +51,7 @@ namespace AllaVia
                     {
                         continue;
                     }
-                    foreach (string versionDir in Directory.GetDirectories(product))
+                    foreach (string versionDir in Directory.GetDirectories(product, "*", Readable))
                     {
                         Version version;
                         string file = Path.Combine(versionDir, "user.config");
