@@ -158,10 +158,16 @@ namespace AllaVia
             //end acquisition
             try
             {
-                // Both calls share one try, so if EndAcquisition throws (for example when
-                // acquisition never started), DeInit is skipped, yet Initialized is still cleared.
+                // Throws when acquisition is not running; the camera is de-initialized regardless.
                 camera.EndAcquisition();
-                //De init camera
+            }
+            catch
+            {
+
+            }
+            //De init camera
+            try
+            {
                 camera.DeInit();
             }
             catch

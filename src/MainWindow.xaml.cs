@@ -318,6 +318,7 @@ namespace AllaVia
             if (window.ShowDialog() != true) return;
 
             s.CustomSchedule = window.ScheduleText;
+            s.CustomScheduleIndex = 0;
             s.ScheduleMode = ExperimentSchedule.Parse(window.ScheduleText).Times.Count > 0
                 ? ScheduleMode.Custom
                 : ScheduleMode.FixedInterval;

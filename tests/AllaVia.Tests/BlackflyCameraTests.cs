@@ -85,6 +85,28 @@ namespace AllaVia.Tests
             }
         }
 
+        [Fact]
+        public void DeInitAfterAnEndedAcquisitionReleasesTheCamera()
+        {
+            ManagedSystem system = new ManagedSystem();
+            ManagedCameraList cameras = system.GetCameras();
+            BlackflyCamera camera = new BlackflyCamera(cameras.First());
+            try
+            {
+                camera.BeginAcquisition();
+                camera.EndAcquisition();
+                camera.DeInit();
+
+                Assert.False(camera.camera.IsInitialized());
+                Assert.False(camera.Initialized);
+            }
+            finally
+            {
+                cameras.Clear();
+                system.Dispose();
+            }
+        }
+
         private static IManagedImage Capture(BlackflyCamera camera)
         {
             Assert.Equal(0, camera.SendTrigger());
