@@ -88,6 +88,13 @@ namespace AllaVia.Tests
             {
                 try
                 {
+                    // A read that times out can lose a byte arriving at that moment, so a byte is
+                    // read only when one is waiting.
+                    if (device.BytesToRead == 0)
+                    {
+                        Thread.Sleep(1);
+                        continue;
+                    }
                     int b = device.ReadByte();
                     lock (received) received.Append((char)b);
                     pending.Add((byte)b);
