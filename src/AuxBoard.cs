@@ -46,7 +46,7 @@ namespace AllaVia
             command += " " + arg1;
 
             string arg2 = Out ? "1" : "0";
-            command += arg2;
+            command += " " + arg2;
 
             List<string> response = SendCommand(command);
             // Expects two reply lines, the in and out states in that order.

@@ -288,12 +288,12 @@ namespace AllaVia
         {
             //Retrieve Stream Parameters device nodemap
             IEnum iBufferHandlingMode = camera.GetTLStreamNodeMap().GetNode<IEnum>("StreamBufferHandlingMode");
-            // The status line is written but the method goes on. The buffer mode lives in the
-            // transport-layer stream nodemap, not the device nodemap.
+            // The buffer mode lives in the transport-layer stream nodemap, not the device nodemap.
             if (iBufferHandlingMode == null ||
                 !iBufferHandlingMode.IsWritable)
             {
                 Console.WriteLine("Unable to set Buffer Handling mode (node retrieval). Aborting...");
+                return;
             }
 
             // The entry names below are the SDK's symbolic strings for each BufferMode and must

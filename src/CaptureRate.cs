@@ -48,12 +48,11 @@ namespace AllaVia
         /// </summary>
         public static bool TryParse(string text, out float rate)
         {
-            // CurrentCulture means the decimal separator follows the machine's regional settings,
-            // so "14.29" may not parse where a comma is the separator.
+            // The stored rate always uses a dot, whatever the machine's regional settings.
             return float.TryParse(
                 (text ?? string.Empty).Trim(),
                 NumberStyles.Float,
-                CultureInfo.CurrentCulture,
+                CultureInfo.InvariantCulture,
                 out rate);
         }
 
@@ -165,7 +164,7 @@ namespace AllaVia
             if (secondsBetweenImages <= 0.0f) return string.Empty;
 
             // Three decimal places at most: an interval of 0.07 seconds gives "14.286".
-            return (1.0f / secondsBetweenImages).ToString("0.###", CultureInfo.CurrentCulture);
+            return (1.0f / secondsBetweenImages).ToString("0.###", CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -25,6 +25,8 @@ namespace AllaVia
         {
             try
             {
+                // A port still open from an earlier Connect is released first.
+                if (IsConnected) serialPort.Close();
                 serialPort = new SerialPort(port, 9600);
                 serialPort.ReadTimeout = 500;
                 serialPort.Open();

@@ -80,7 +80,7 @@ namespace AllaVia
             check(withErrors.Times.Count == 1, "parse: readable lines still returned", "good lines were discarded");
             // Line 1 is valid, so the first error must come from line 2. Line 3 has month 13 and
             // day 45, so it fails as well.
-            check(withErrors.Errors[0].StartsWith("Line 2:", StringComparison.Ordinal), "parse: errors carry the line number", withErrors.Errors.Count > 0 ? withErrors.Errors[0] : "(none)");
+            check(withErrors.Errors.Count > 0 && withErrors.Errors[0].StartsWith("Line 2:", StringComparison.Ordinal), "parse: errors carry the line number", withErrors.Errors.Count > 0 ? withErrors.Errors[0] : "(none)");
 
             // Round trip through the storage format.
             List<DateTime> original = new List<DateTime>
@@ -155,11 +155,11 @@ namespace AllaVia
             ScheduleValidation overlap = Validate(t0, t0.AddSeconds(340));
             check(!overlap.CanStart, "validate: one second too short blocks the start", "should not be startable");
             check(overlap.Entries[0].Verdict == GapVerdict.Overlaps, "validate: the offending entry is marked Overlaps", "expected Overlaps");
-            check(overlap.Errors[0].Contains("Entry 2"), "validate: the error names the entry", overlap.Errors.FirstOrDefault() ?? "(none)");
+            check(overlap.Errors.Count > 0 && overlap.Errors[0].Contains("Entry 2"), "validate: the error names the entry", overlap.Errors.FirstOrDefault() ?? "(none)");
 
             // Identical times overlap as well.
             ScheduleValidation duplicate = Validate(t0, t0);
-            check(!duplicate.CanStart && duplicate.Errors[0].Contains("same time"), "validate: duplicate times are reported as duplicates", duplicate.Errors.FirstOrDefault() ?? "(none)");
+            check(!duplicate.CanStart && duplicate.Errors.Count > 0 && duplicate.Errors[0].Contains("same time"), "validate: duplicate times are reported as duplicates", duplicate.Errors.FirstOrDefault() ?? "(none)");
 
             // Unsorted input is sorted before checking, so order does not reveal mistakes.
             ScheduleValidation unsorted = Validate(t0.AddHours(12), t0, t0.AddHours(6));

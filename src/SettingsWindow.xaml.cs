@@ -171,8 +171,8 @@ namespace AllaVia
         {
             if (!CheckSensorAvailable("zeroing")) return;
 
-            // Set before the first await. It locks the type selector and compensation group and
-            // makes Window_Closing cancel until the finally block clears it.
+            // Set before the first await. It locks the type selector, compensation group and zero
+            // buttons and makes Window_Closing cancel until the finally block clears it.
             SetZeroInProgress(true);
 
             try
@@ -448,11 +448,12 @@ namespace AllaVia
             });
         }
 
-        /// <summary>The sensor-type selector is locked while a zero is being sent.</summary>
+        /// <summary>The sensor-type selector and the zero buttons are locked while a zero is being sent.</summary>
         private void SetZeroInProgress(bool inProgress)
         {
             zeroInProgress = inProgress;
             TiltSensorTypeComboBox.IsEnabled = !inProgress;
+            ZeroTiltButton.IsEnabled = ClearZeroButton.IsEnabled = !inProgress;
             UpdateTiltCompensationAvailability();
         }
 

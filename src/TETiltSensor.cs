@@ -19,22 +19,30 @@ namespace AllaVia
         {
             try
             {
+                // A port still open from an earlier Connect is released first.
+                if (serialPort != null && serialPort.IsOpen) serialPort.Close();
                 serialPort = new SerialPort(port, 57600);
                 serialPort.ReadTimeout = 500;
                 serialPort.Open();
 
                 // Reads all ten reply bytes, so the probe below reads its own frame rather than
-                // this one. A short reply ends in a timeout exception, and Connect returns false.
+                // this one. A short reply ends in a timeout exception, and Connect returns false
+                // with the port closed again.
                 serialPort.Write(TestCmd, 0, 10);
                 byte[] testResponse = new byte[10];
                 int n = 0;
                 while (n < 10) n += serialPort.Read(testResponse, n, 10 - n);
 
                 double probe = ReadX();
-                return !double.IsNaN(probe);
+                if (!double.IsNaN(probe)) return true;
+
+                serialPort.Close();
+                return false;
             }
             catch
             {
+                if (serialPort != null && serialPort.IsOpen)
+                    serialPort.Close();
                 return false;
             }
         }
@@ -50,12 +58,15 @@ namespace AllaVia
 
         public double ReadX()
         {
+            // Drops the rest of an answer that came after an earlier read timed out.
+            serialPort.DiscardInBuffer();
             serialPort.Write(X_TiltCmd, 0, 10);
             return ReadDegreeValue();
         }
 
         public double ReadY()
         {
+            serialPort.DiscardInBuffer();
             serialPort.Write(Y_TiltCmd, 0, 10);
             return ReadDegreeValue();
         }

@@ -101,6 +101,14 @@ namespace AllaVia.Tests
         }
 
         [Fact]
+        public void SetSuperCapStateSendsBothStatesAndChecksTheReply()
+        {
+            Start(c => c == "supercap 1 0" ? new[] { "1", "0" } : null);
+
+            Assert.True(board.SetSuperCapState(true, false));
+        }
+
+        [Fact]
         public void CommandIsNotSentWhileTheShellShowsNoPrompt()
         {
             // A board still printing noise: every "\r" gives two lines and no prompt.

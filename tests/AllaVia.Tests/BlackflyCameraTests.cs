@@ -107,6 +107,46 @@ namespace AllaVia.Tests
             }
         }
 
+        [Fact]
+        public void CameraWithoutAStreamBufferNodeIsStillInitialized()
+        {
+            ManagedSystem system = new ManagedSystem();
+            ManagedCameraList cameras = system.GetCameras();
+            BlackflyCamera camera = new BlackflyCamera(new NoStreamNodes(cameras.First()));
+            try
+            {
+                Assert.True(camera.Initialized);
+            }
+            finally
+            {
+                camera.DeInit();
+                cameras.Clear();
+                system.Dispose();
+            }
+        }
+
+        /// <summary>The stand-in camera with an empty transport-layer stream nodemap.</summary>
+        private sealed class NoStreamNodes : IManagedCamera, INodeMap
+        {
+            private readonly IManagedCamera inner;
+
+            public NoStreamNodes(IManagedCamera inner)
+            {
+                this.inner = inner;
+            }
+
+            public string DeviceSerialNumber { get { return inner.DeviceSerialNumber; } }
+            public void Init() { inner.Init(); }
+            public void DeInit() { inner.DeInit(); }
+            public bool IsInitialized() { return inner.IsInitialized(); }
+            public INodeMap GetNodeMap() { return inner.GetNodeMap(); }
+            public INodeMap GetTLStreamNodeMap() { return this; }
+            public T GetNode<T>(string name) where T : class { return null; }
+            public void BeginAcquisition() { inner.BeginAcquisition(); }
+            public void EndAcquisition() { inner.EndAcquisition(); }
+            public IManagedImage GetNextImage(long timeoutMs) { return inner.GetNextImage(timeoutMs); }
+        }
+
         private static IManagedImage Capture(BlackflyCamera camera)
         {
             Assert.Equal(0, camera.SendTrigger());

@@ -39,6 +39,17 @@ namespace AllaVia.Tests
             Assert.Equal(expected, sensor.IsConnected);
         }
 
+        [Fact]
+        public void ConnectAgainReleasesTheEarlierPort()
+        {
+            Serve(c => c == 'x' ? "33052\r\n" : null);
+            Assert.True(sensor.Connect(pair.ProgramEnd));
+            System.IO.Ports.SerialPort first = sensor.serialPort;
+
+            Assert.True(sensor.Connect(pair.ProgramEnd));
+            Assert.False(first.IsOpen);
+        }
+
         [Theory]
         [InlineData(false, true, false)]
         [InlineData(true, true, true)]

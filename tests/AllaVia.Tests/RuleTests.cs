@@ -49,6 +49,13 @@ namespace AllaVia.Tests
                 Assert.False(CaptureRate.IsValid("1e9"));
                 Assert.True(CaptureRate.IsValid(" "));
                 Assert.True(CaptureRate.IsValid("30"));
+
+                // The stored rate keeps its dot where the regional settings use a decimal comma.
+                CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+                comma.NumberFormat.NumberDecimalSeparator = ",";
+                comma.NumberFormat.NumberGroupSeparator = ".";
+                CultureInfo.CurrentCulture = comma;
+                Assert.Equal(143, CaptureRate.ScheduledFrameCount("14.29", 10));
             }
             finally
             {

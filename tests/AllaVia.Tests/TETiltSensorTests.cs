@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 
 namespace AllaVia.Tests
@@ -21,9 +22,10 @@ namespace AllaVia.Tests
 
         /// <summary>
         /// Answers the test frame (byte 2 = 0) and the X (16) and Y (32) reads; replyLength cuts
-        /// the answers to the reads short.
+        /// the answers to the reads short, and the first lateYReplies answers to Y come after the
+        /// 500 ms read timeout.
         /// </summary>
-        private void Serve(int xMillidegrees, int yMillidegrees, int replyLength)
+        private void Serve(int xMillidegrees, int yMillidegrees, int replyLength, int lateYReplies = 0)
         {
             pair.Serve(57600, delegate(List<byte> frame)
             {
@@ -33,6 +35,7 @@ namespace AllaVia.Tests
                 int value = frame[2] == 16 ? xMillidegrees : yMillidegrees;
                 byte[] answer = new byte[] { 1, 67, frame[2], 96, 0,
                     (byte)value, (byte)(value >> 8), (byte)(value >> 16), (byte)(value >> 24), 0 };
+                if (frame[2] == 32 && lateYReplies-- > 0) Thread.Sleep(800);
                 return new List<byte>(answer).GetRange(0, replyLength).ToArray();
             });
         }
@@ -54,6 +57,20 @@ namespace AllaVia.Tests
             Serve(12345, 0, 6);
 
             Assert.False(sensor.Connect(pair.ProgramEnd));
+            Assert.False(sensor.serialPort.IsOpen);
+        }
+
+        [Fact]
+        public void ALateAnswerDoesNotShiftTheNextFrames()
+        {
+            Serve(12345, -2500, 10, 1);
+            Assert.True(sensor.Connect(pair.ProgramEnd));
+            Assert.True(double.IsNaN(sensor.GetTilt().Y));
+            Thread.Sleep(600);
+
+            TiltValues tilt = sensor.GetTilt();
+            Assert.Equal(12.345, tilt.X, 9);
+            Assert.Equal(-2.5, tilt.Y, 9);
         }
     }
 }
