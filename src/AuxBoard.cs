@@ -247,7 +247,7 @@ namespace AllaVia
                         status.FanPowerEnabled = val;
                         break;
                     case ("SBCRUN"):
-                        status.IsSCBRunning = val;
+                        status.IsSBCRunning = val;
                         break;
                     case ("VIN"):
                         status.EndcapVoltage = val;

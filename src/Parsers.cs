@@ -34,7 +34,7 @@ public enum GapVerdict
         public float FlushPumpPowerEnabled;
         public float DoorPumpPowerEnabled;
         public float FanPowerEnabled;
-        public float IsSCBRunning;
+        public float IsSBCRunning;
         public float EndcapVoltage;
         public float SuperCapVoltage;
         public float Temperature;
