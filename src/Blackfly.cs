@@ -875,7 +875,7 @@ namespace AllaVia
         /// This function enables or disable auto exposure. 
         /// </summary>
         /// <returns>0 if successful, -1 otherwise.</returns>
-        public int SetExpsoureAutoON(bool AutoExposureOn)
+        public int SetExposureAutoON(bool AutoExposureOn)
         {
             int result = 0;
             string modeName = "";

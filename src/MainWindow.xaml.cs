@@ -169,7 +169,7 @@ namespace AllaVia
                 Globals.WriteStatus("The camera could not be initialized");
                 return;
             }
-            ApplyCameraSetting("exposure", s.Camera1Exposure, camera.SetExpsoureAutoON, camera.SetExposureTime);
+            ApplyCameraSetting("exposure", s.Camera1Exposure, camera.SetExposureAutoON, camera.SetExposureTime);
             ApplyCameraSetting("gain", s.Camera1Gain, camera.SetGainAutoON, camera.SetGain);
             Globals.WriteStatus(string.Format("Camera {0} ready, maximum link throughput {1} bytes/s",
                 camera.GetSerialNumber(), camera.GetMaximumDeviceLinkThroughput()));
