@@ -276,11 +276,11 @@ namespace AllaVia
                 return;
             }
 
-            double section;
+            double interval;
             // The interval is read in the current culture, so the decimal separator follows the
             // operator's regional settings. Zero and negative values are rejected.
             if (!double.TryParse(GeneratorEvery.Text, NumberStyles.Float,
-                                 CultureInfo.CurrentCulture, out section) || (section <= 0))
+                                 CultureInfo.CurrentCulture, out interval) || (interval <= 0))
             {
                 MessageBox.Show("The interval must be a number greater than zero.", "Generate",
                                 MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -298,11 +298,11 @@ namespace AllaVia
 
             // Only lines that parse are counted toward the 10000-entry limit. Unreadable lines are
             // not included.
-            int later = ExperimentSchedule.Parse(ScheduleTextBox.Text).Times.Count;
-            if (later + count > 10000)
+            int existing = ExperimentSchedule.Parse(ScheduleTextBox.Text).Times.Count;
+            if (existing + count > ExperimentSchedule.MaxEntries)
             {
                 MessageBox.Show(string.Format("That would make {0} entries; the maximum is {1}.",
-                                later + count, 10000), "Generate",
+                                existing + count, ExperimentSchedule.MaxEntries), "Generate",
                                 MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
             }
@@ -312,9 +312,9 @@ namespace AllaVia
             // nothing is selected, falls back to hours, which matches the XAML default of 1.
             switch (GeneratorUnit.SelectedIndex)
             {
-                case 0: step = TimeSpan.FromMinutes(section); break;
-                case 2: step = TimeSpan.FromDays(section);    break;
-                default: step = TimeSpan.FromHours(section);  break;
+                case 0: step = TimeSpan.FromMinutes(interval); break;
+                case 2: step = TimeSpan.FromDays(interval);    break;
+                default: step = TimeSpan.FromHours(interval);  break;
             }
 
             var times = new List<DateTime>();
