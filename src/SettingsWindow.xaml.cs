@@ -105,8 +105,7 @@ namespace AllaVia
                 TiltCompensationEnabledCheckBox.IsChecked == true;
             Properties.Settings.Default.Save();
 
-            var enabled = TiltCompensation.FromSettings();
-            Globals.WriteStatus(enabled.Describe());
+            Globals.WriteStatus(TiltCompensation.FromSettings().Describe());
         }
 
         /// <summary>LostFocus handler for the eight calibration fields.</summary>
@@ -179,7 +178,7 @@ namespace AllaVia
             {
                 // Average ten one-second readings; a problem with them stops
                 // the procedure before any zero is sent.
-                var samples = await TakeSamplesAsync(10);
+                var samples = await TakeSamplesAsync(TiltZeroProcedure.SampleCount);
                 // A non-null Problem ends the procedure before anything is sent to the sensor.
                 var before = TiltZeroProcedure.SummarizeForZero(samples);
 
@@ -251,8 +250,8 @@ namespace AllaVia
                 ZeroTempTextBox.Text = FormatSetting("TiltZeroTempC");
 
                 // Verify: three readings taken one second afterwards should sit on zero.
-                await System.Threading.Tasks.Task.Delay(1000);
-                var afterSamples = await TakeSamplesAsync(3);
+                await System.Threading.Tasks.Task.Delay(TiltZeroProcedure.SettleMs);
+                var afterSamples = await TakeSamplesAsync(TiltZeroProcedure.VerifySampleCount);
                 var after = TiltZeroProcedure.SummarizeForVerify(afterSamples);
 
                 Globals.WriteStatus(string.Format(CultureInfo.CurrentCulture,
@@ -352,8 +351,8 @@ namespace AllaVia
                 ZeroTempTextBox.Text = FormatSetting("TiltZeroTempC");
 
                 // Read again so the status line shows what the factory zero leaves.
-                await System.Threading.Tasks.Task.Delay(1000);
-                var after = await TakeSamplesAsync(3);
+                await System.Threading.Tasks.Task.Delay(TiltZeroProcedure.SettleMs);
+                var after = await TakeSamplesAsync(TiltZeroProcedure.VerifySampleCount);
                 // Only the last of the three readings is reported. It may be
                 // TiltValues.Unavailable if that read failed.
                 var last = after[after.Count - 1];
@@ -428,7 +427,7 @@ namespace AllaVia
                     // seconds plus read time.
                     if (i > 0)
                     {
-                        Thread.Sleep(1000);
+                        Thread.Sleep(TiltZeroProcedure.SampleIntervalMs);
                     }
 
                     progress.Report(string.Format(CultureInfo.CurrentCulture,
