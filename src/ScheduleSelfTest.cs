@@ -182,7 +182,7 @@ namespace AllaVia
 
             // Minimum sleep shorter than boot time.
             ScheduleValidation badSleep = ExperimentSchedule.Validate(new List<DateTime> { t0, t0.AddHours(6) },
-                ExperimentDuration, FlushDuration, MinAwake, BootTime, Now, false);
+                ExperimentDuration, 30, MinAwake, BootTime, Now, false);
             check(!badSleep.CanStart && badSleep.Errors.Any(e => e.Contains("Min Sleep Time")),
                 "validate: min sleep below boot time blocks", "expected the min-sleep error");
 
@@ -343,7 +343,7 @@ namespace AllaVia
                 "loop: starting mid-schedule runs only what is still ahead", Describe(midway));
 
             // Everything already past: nothing runs.
-            var alreadyDone = SimulateLoop(every6h, At(FlushDuration), null);
+            var alreadyDone = SimulateLoop(every6h, At(30), null);
             check(alreadyDone.Count == 0, "loop: starting after the last entry runs nothing", Describe(alreadyDone));
 
             // A gap shorter than the experiment: the second entry passes while the first is
