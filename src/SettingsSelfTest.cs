@@ -1002,7 +1002,7 @@ namespace AllaVia
                       string.Format("got {0}", CaptureRate.IntervalSeconds(spelling)));
                 // 99 fps is the fixed video rate used for maximum; the same value is the clamp for
                 // rates that are too high, checked further down.
-                Check(CaptureRate.VideoFrameRate(spelling) == 99, string.Format("max: {0} records video at {1} fps, as it always did", shown, 99),
+                Check(CaptureRate.VideoFrameRate(spelling) == CaptureRate.MaxVideoFrameRate, string.Format("max: {0} records video at {1} fps, as it always did", shown, CaptureRate.MaxVideoFrameRate),
                       string.Format("got {0}", CaptureRate.VideoFrameRate(spelling)));
             }
             Check(CaptureRate.Describe("") == "as fast as possible", "max: blank reads as words rather than a number",
@@ -1106,7 +1106,7 @@ namespace AllaVia
                   string.Format("got {0}", CaptureRate.VideoFrameRate("2")));
             Check(CaptureRate.VideoFrameRate("2.6") == 3, "video: a fractional rate rounds rather than truncating",
                   string.Format("got {0}", CaptureRate.VideoFrameRate("2.6")));
-            Check(CaptureRate.VideoFrameRate("500") == 99, string.Format("video: a rate above the container limit is clamped to {0} fps", 99),
+            Check(CaptureRate.VideoFrameRate("500") == CaptureRate.MaxVideoFrameRate, string.Format("video: a rate above the container limit is clamped to {0} fps", CaptureRate.MaxVideoFrameRate),
                   string.Format("got {0}", CaptureRate.VideoFrameRate("500")));
 
             // --- Validity: garbage and absurd rates are refused before they can reach a timer.
@@ -1122,13 +1122,13 @@ namespace AllaVia
             double wakeUnix = DateTime.UtcNow.AddSeconds(idleSleep).Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
             Check(idleSleep > 365.0 * 24 * 3600, string.Format("idle sleep: is effectively indefinite ({0:F1} years)", idleSleep / (365.0 * 24 * 3600)),
                   string.Format("got {0} s", idleSleep));
-            Check(wakeUnix < 2147483647.0, string.Format("idle sleep: absolute wake instant stays inside a 32-bit time_t ({0:F0} < {1})",
+            Check(wakeUnix < int.MaxValue, string.Format("idle sleep: absolute wake instant stays inside a 32-bit time_t ({0:F0} < {1})",
                   wakeUnix, int.MaxValue), "the aux board would overflow and wake immediately");
             // 300 days of margin is required; the message calls this over a year because of the
             // board's clock drift.
-            Check(2147483647.0 - wakeUnix > 300.0 * 86400.0,
+            Check(int.MaxValue - wakeUnix > 300.0 * 86400.0,
                   string.Format("idle sleep: leaves over a year of margin for aux board clock skew ({0:F0} days)",
-                                (2147483647.0 - wakeUnix) / 86400.0), "margin too thin for a board whose RTC runs ahead");
+                                (int.MaxValue - wakeUnix) / 86400.0), "margin too thin for a board whose RTC runs ahead");
 
             // --- The capture rate itself survives the settings store, blank included.
             Properties.Settings.Default["ImageRate"] = "2.5";
