@@ -522,7 +522,7 @@ namespace AllaVia
                 // MJPG and a bitrate for H.264.
                 AviOption option = new AviOption();
                 //Set frame rate of AVI video
-                option.frameRate = (float)framesPerSecond;
+                option.frameRate = framesPerSecond;
                 //opens AVI video based on desired options
                 video.Open(path, option);
             }
@@ -530,7 +530,7 @@ namespace AllaVia
             {
                 MJPGOption option = new MJPGOption();
                 //Set frame rate of MJPG video
-                option.frameRate = (float)framesPerSecond;
+                option.frameRate = framesPerSecond;
                 //Set video quality
                 option.quality = qualityOrBitRate;
                 //opens a MJPG Video based on desired options
@@ -540,7 +540,7 @@ namespace AllaVia
             {
                 //initializes H264 Option structture
                 H264Option option = new H264Option();
-                option.frameRate = (float)framesPerSecond;
+                option.frameRate = framesPerSecond;
                 //configures bitrate
                 option.bitrate = qualityOrBitRate;
                 //Configures height and width of video

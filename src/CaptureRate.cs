@@ -144,7 +144,7 @@ namespace AllaVia
 
             // AwayFromZero makes 2.5 fps record as 3, where the default banker's rounding would
             // give 2.
-            double rounded = Math.Round((double)value, MidpointRounding.AwayFromZero);
+            double rounded = Math.Round(value, MidpointRounding.AwayFromZero);
             // For example, "0.2" (one frame every five seconds) rounds to 0 and is recorded at 1
             // fps.
             if (rounded < 1.0) return MinVideoFrameRate;

@@ -117,7 +117,7 @@ namespace AllaVia
                 // The board reports millivolts; for example 3012 becomes 3.012 V.
                 uint result = SusiBoardGetValue(SUSI_ID_HWM_VOLTAGE_VBAT, ref value);
                 if (result == SUSI_STATUS_SUCCESS)
-                    return (int)value / (double)1000;
+                    return (int)value / 1000.0;
 
             }
             catch { }

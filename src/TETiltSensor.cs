@@ -82,7 +82,7 @@ namespace AllaVia
                 // Bytes 5 to 8 are read in machine byte order as thousandths of a degree, so 12345
                 // gives 12.345. A failed read leaves NaN.
                 int millidegrees = BitConverter.ToInt32(buffer, 5);
-                degrees = (double)millidegrees / 1000.0;
+                degrees = millidegrees / 1000.0;
             }
             catch { }
             return degrees;
