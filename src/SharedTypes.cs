@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace AllaVia
 {
     public interface ITiltSensor
@@ -14,9 +12,9 @@ namespace AllaVia
         DOOR_CLOSED,
         DOOR_OPEN,
         UNDEFINED,
-}
-public enum GapVerdict 
-{
+    }
+    public enum GapVerdict
+    {
         Overlaps,
         StaysAwake,
         Sleeps,
